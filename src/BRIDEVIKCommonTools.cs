@@ -10,6 +10,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System.Xml;
+using TorlaRa.CRM.BRIDEVIK.DocumentUploader;
 
 public class BRIDEVIKCommonTools
 {
@@ -490,7 +491,7 @@ public class BRIDEVIKCommonTools
     #endregion
 
     /// <summary>
-    /// Returns the names of the calling user's roles, sorted by name. The CurrentUser condition
+    /// Returns the names of the calling user's roles, sorted by name. The EqualUserId condition
     /// resolves to the identity the service runs as.
     /// </summary>
     public static List<string> GetCurrentUserRoles(IOrganizationService service)
@@ -527,7 +528,7 @@ public class BRIDEVIKCommonTools
                                     new ConditionExpression
                                     {
                                         AttributeName = "systemuserid",
-                                        Operator = ConditionOperator.CurrentUser
+                                        Operator = ConditionOperator.EqualUserId
                                     }
                                 }
                             }

@@ -14,15 +14,6 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Tooling.Connector;
-using Vintasoft.Imaging;
-using Vintasoft.Imaging.Codecs.Encoders;
-using Vintasoft.Imaging.Metadata;
-using Vintasoft.Imaging.Metadata.Pdf;
-using Vintasoft.Imaging.Ocr;
-using Vintasoft.Imaging.Pdf;
-using Vintasoft.Imaging.Pdf.Tree.Interactive;
-using Vintasoft.Imaging.Pdf.Tree.General;
-using Vintasoft.Imaging.Pdf.Tree.Navigation;
 
 namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 {

@@ -26,49 +26,6 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
          * 
          *  *************/
 
-        public RegistryKey regkey_root;
- 
-        private Form2 form2;
-        private Form3 form3;
-
-        // Defines controls on form
-        public TextBox tbLog;
-        public ProgressBar progressBar1;
-        public Label lbProcessedFile;
-        public Label lbFilesNotUploaded2;
-        public Label lbFilesUploaded2;
-        public Label lbFilesTotal2;
-
-        public Button btnLog;
-        public ComboBox cmbProfile;
-        public bool bPerformProfileChange = false;
-        public Color request_color;
-
-        public List<string> a_filenames = new List<string>();
-        public List<string> a_filepaths = new List<string>();
-        public List<Byte[]> a_filecontent = new List<Byte[]>();
-
-        public string UserName;
-        public string Password;
-        public string Domain;
-
-        public string crmUrl;
-        public IOrganizationService service;
-        public string crmVersion;
-
-        public List<string[]> a_entities = new List<string[]>();
-
-        public string bridevik_url;
-        public string bridevik_token;
-        public string orgName;
-        public string userId;
-        public string entityname;
-        public int totalFilesCount;
-        public int processedFilesCount;
-        public int processingFileIndex;
-
-        private bool OCRUpload = false;
-
         /************************************************************
          * 
          * CopyDocument

@@ -236,7 +236,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                                 if (selectoption)
                                 {
-                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX;
+                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX + 1;
                                 }
                                 else
                                 {
@@ -476,7 +476,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                                 if (selectoption)
                                 {
-                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX;
+                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX + 1;
                                 }
                                 else
                                 {
@@ -540,7 +540,9 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
         private void cmbExistingRecord_TextUpdate(object sender, EventArgs e)
         {
             // Work is queued and done from Application_Idle so the text event returns at once.
-            // Kind 1 means typed text, which drops any selected GUID.
+            // Kind 1 means typed text, which drops any selected GUID. The caret is kept for
+            // RefreshComboBox, which puts the typed text back after the items are rebuilt.
+            a_cmbCursorPos[int.Parse(((ComboBox)sender).Tag.ToString())] = ((ComboBox)sender).SelectionStart;
             a_queue.Add(new object[] { 1, sender });
         }
 

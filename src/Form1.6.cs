@@ -13,29 +13,7 @@ using Microsoft.Xrm.Sdk.Query;
 
 using Microsoft.Xrm.Tooling.Connector;
 
-//Vintasoft
-using Vintasoft.Imaging;
-using Vintasoft.Imaging.Codecs.Decoders;
-using Vintasoft.Imaging.Codecs.Encoders;
-using Vintasoft.Imaging.Codecs.ImageFiles;
-using Vintasoft.Imaging.Codecs.ImageFiles.TiffFile;
-using Vintasoft.Imaging.ImageProcessing;
-using Vintasoft.Imaging.ImageProcessing.Document;
-using Vintasoft.Imaging.ImageProcessing.Information;
-using Vintasoft.Imaging.ImageProcessing.Transforms;
-using Vintasoft.Imaging.ImageProcessing.Wavelet;
-using Vintasoft.Imaging.Ocr;
-using Vintasoft.Imaging.Ocr.Tesseract;
-using Vintasoft.Imaging.Pdf;
-using Vintasoft.Imaging.Pdf.Drawing;
-using Vintasoft.Imaging.Pdf.Drawing.Filters;
-using Vintasoft.Imaging.Pdf.Tree;
-using Vintasoft.Imaging.Pdf.Tree.Fonts;
 
-using Vintasoft.Imaging.PdfRasterization;
-using Vintasoft.Imaging.DocCleanup;
-using Vintasoft.Imaging.Utils;
-using Vintasoft.Imaging.ImageProcessing.Correction;
 
 
 using Microsoft.VisualBasic;

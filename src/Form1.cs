@@ -1,4 +1,5 @@
 using System;
+using TorlaRa.CRM.BRIDEVIK.DocumentUploader.OCR;
 
 namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 {
@@ -289,7 +290,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
         private void Form1_DragLeave(object sender, EventArgs e)
         {
-            changeColor(System.Windows.Forms.SystemColors.Control);
+            changeColor(System.Drawing.SystemColors.Control);
         }
 
         private void Form1_DragDrop(object sender, System.Windows.Forms.DragEventArgs e)

@@ -26,6 +26,7 @@ using Microsoft.Xrm.Sdk.Query;
 
 using System.Xml.Serialization;
 using Microsoft.Xrm.Tooling.Connector;
+using Label = System.Windows.Forms.Label;
 
 namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 {
