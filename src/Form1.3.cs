@@ -246,7 +246,11 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     // RevExisting for each file.
                                     if (OCRUpload == false)
                                     {
-                                        this.cmbExistingRecord.Text = "";
+                                        // The copy is added to the combo box and selected, as
+                                        // action 2 does with its new record.
+                                        this.a_existingrecords.Add(newentityfields.ToArray());
+                                        this.cmbExistingRecord.Items.Add(new ComboBoxItem(entityname2, entityid));
+                                        this.cmbExistingRecord.SelectedIndex = this.cmbExistingRecord.Items.Count - 1;
                                         this.rbLinkAllToExisting.Checked = true;
                                     }
                                     this.selectedAction = 3;

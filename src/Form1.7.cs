@@ -17,15 +17,19 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
         {
             ComboBox cmb = (ComboBox)sender;
             int tag = int.Parse(cmb.Tag.ToString());
-            if (cmb.SelectedIndex == -1)
-            {
-                cmb.Text = a_combotext[tag][0];
-                cmb.SelectionStart = Math.Min(a_cmbCursorPos[tag], cmb.Text.Length);
-                cmb.SelectionLength = 0;
-            }
+            int selidx = cmb.SelectedIndex;
             if (thiscomboboxisactive && !isclosingcombodropdown && cmb.Items.Count > 0)
             {
                 cmb.DroppedDown = true;
+            }
+            if (selidx == -1)
+            {
+                // Dropping the list down selects the first item that begins with the text, so the
+                // selection is cleared again before the typed text is put back.
+                cmb.SelectedIndex = -1;
+                cmb.Text = a_combotext[tag][0];
+                cmb.SelectionStart = Math.Min(a_cmbCursorPos[tag], cmb.Text.Length);
+                cmb.SelectionLength = 0;
             }
         }
 

@@ -84,7 +84,9 @@ namespace Microsoft.Xrm.Tooling.Connector
 
         static Label Text(string text)
         {
-            return new Label(text, 1033);
+            Label label = new Label(text, 1033);
+            label.UserLocalizedLabel = label.LocalizedLabels[0];
+            return label;
         }
 
         static Guid NameId(string name)
@@ -401,6 +403,8 @@ namespace Microsoft.Xrm.Tooling.Connector
             record["createdon"] = DateTime.UtcNow;
             record["statecode"] = new OptionSetValue(0);
             record["statuscode"] = new OptionSetValue(1);
+            // As in CRM, a two-option attribute that is not given takes its default, false.
+            foreach (AttributeMetadata attr in Metadata(entity.LogicalName).Attributes.Where(a => a.AttributeType == AttributeTypeCode.Boolean)) record[attr.LogicalName] = false;
             Write(record, entity);
             _records.Add(record);
             Save();
