@@ -154,6 +154,7 @@ namespace DocumentUploader.Tests
     /// </summary>
     public class Session : IDisposable
     {
+        static readonly string Bin = Path.GetDirectoryName(typeof(Session).Assembly.Location);
         public static readonly string Root = FindRoot();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "bridevik-test-" + Guid.NewGuid().ToString("N"));
         public string OrganizationPath { get { return Path.Combine(Folder, "organization.xml"); } }
@@ -171,7 +172,7 @@ namespace DocumentUploader.Tests
 
         static string FindRoot()
         {
-            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            DirectoryInfo dir = new DirectoryInfo(Bin);
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "crm", "organization.xml"))) dir = dir.Parent;
             return dir.FullName;
         }
@@ -179,7 +180,7 @@ namespace DocumentUploader.Tests
         /// <summary>Starts the Tools page stand-in on the sample organization's port.</summary>
         public void StartTools()
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ToolsPage.exe") + "\"");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "ToolsPage.exe") + "\"");
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             tools = Process.Start(psi);
