@@ -168,6 +168,8 @@ namespace DocumentUploader.Tests
             Environment.SetEnvironmentVariable("BRIDEVIK_ORGANIZATION", OrganizationPath);
             Environment.SetEnvironmentVariable("BRIDEVIK_TOOLS_FOLDER", UploadsFolder);
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\BRIDEVIK Global", false);
+            // Mono writes a changed key out when it is collected: the Profiles folder must be there.
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\BRIDEVIK Global\\BRIDEVIK Document Uploader\\Profiles").Close();
         }
 
         static string FindRoot()
