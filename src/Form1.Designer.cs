@@ -269,7 +269,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // lbParent2
             // 
-            this.lbParent2.Location = new System.Drawing.Point(8, 42);
+            this.lbParent2.Location = new System.Drawing.Point(8, 41);
             this.lbParent2.Name = "lbParent2";
             this.lbParent2.Size = new System.Drawing.Size(53, 13);
             this.lbParent2.TabIndex = 14;
@@ -279,7 +279,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // cmbParent2
             // 
-            this.cmbParent2.Location = new System.Drawing.Point(130, 38);
+            this.cmbParent2.Location = new System.Drawing.Point(130, 37);
             this.cmbParent2.Name = "cmbParent2";
             this.cmbParent2.Size = new System.Drawing.Size(254, 21);
             this.cmbParent2.TabIndex = 15;
@@ -295,7 +295,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // lbParent3
             // 
-            this.lbParent3.Location = new System.Drawing.Point(8, 64);
+            this.lbParent3.Location = new System.Drawing.Point(8, 62);
             this.lbParent3.Name = "lbParent3";
             this.lbParent3.Size = new System.Drawing.Size(53, 13);
             this.lbParent3.TabIndex = 16;
@@ -305,7 +305,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // cmbParent3
             // 
-            this.cmbParent3.Location = new System.Drawing.Point(130, 60);
+            this.cmbParent3.Location = new System.Drawing.Point(130, 58);
             this.cmbParent3.Name = "cmbParent3";
             this.cmbParent3.Size = new System.Drawing.Size(254, 21);
             this.cmbParent3.TabIndex = 17;
@@ -321,7 +321,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // lbParent4
             // 
-            this.lbParent4.Location = new System.Drawing.Point(8, 86);
+            this.lbParent4.Location = new System.Drawing.Point(8, 83);
             this.lbParent4.Name = "lbParent4";
             this.lbParent4.Size = new System.Drawing.Size(53, 13);
             this.lbParent4.TabIndex = 18;
@@ -331,7 +331,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // cmbParent4
             // 
-            this.cmbParent4.Location = new System.Drawing.Point(130, 82);
+            this.cmbParent4.Location = new System.Drawing.Point(130, 79);
             this.cmbParent4.Name = "cmbParent4";
             this.cmbParent4.Size = new System.Drawing.Size(254, 21);
             this.cmbParent4.TabIndex = 19;
@@ -349,7 +349,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             this.gbParents.Location = new System.Drawing.Point(8, 216);
             this.gbParents.Name = "gbParents";
-            this.gbParents.Size = new System.Drawing.Size(392, 106);
+            this.gbParents.Size = new System.Drawing.Size(392, 100);
             this.gbParents.TabIndex = 20;
             this.gbParents.Text = "Parents:";
             this.gbParents.Controls.Add(this.lbParent1);
@@ -365,14 +365,14 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             // progressBar1
             // 
-            this.progressBar1.Location = new System.Drawing.Point(8, 326);
+            this.progressBar1.Location = new System.Drawing.Point(8, 320);
             this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(392, 16);
+            this.progressBar1.Size = new System.Drawing.Size(392, 14);
             this.progressBar1.TabIndex = 21;
             // 
             // lbProcessedFile
             // 
-            this.lbProcessedFile.Location = new System.Drawing.Point(8, 348);
+            this.lbProcessedFile.Location = new System.Drawing.Point(8, 338);
             this.lbProcessedFile.Name = "lbProcessedFile";
             this.lbProcessedFile.Size = new System.Drawing.Size(0, 13);
             this.lbProcessedFile.TabIndex = 22;
