@@ -239,6 +239,14 @@ namespace DocumentUploader.Tests
             UI.Idle(form);
         }
 
+        /// <summary>The records of an entity in this session's organization file, oldest first.</summary>
+        public List<Microsoft.Xrm.Sdk.Entity> Records(string entity)
+        {
+            Microsoft.Xrm.Sdk.Query.QueryExpression query = new Microsoft.Xrm.Sdk.Query.QueryExpression(entity) { ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(true) };
+            query.AddOrder("createdon", Microsoft.Xrm.Sdk.Query.OrderType.Ascending);
+            return new Microsoft.Xrm.Tooling.Connector.Organization(OrganizationPath).RetrieveMultiple(query).Entities.ToList();
+        }
+
         public string NewFile(string name, string text)
         {
             string path = Path.Combine(Folder, name);

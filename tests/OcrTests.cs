@@ -39,13 +39,6 @@ namespace DocumentUploader.Tests
             return output + ".pdf";
         }
 
-        static List<Entity> Records(Session session, string entity)
-        {
-            QueryExpression query = new QueryExpression(entity) { ColumnSet = new ColumnSet(true) };
-            query.AddOrder("createdon", OrderType.Ascending);
-            return new Organization(session.OrganizationPath).RetrieveMultiple(query).Entities.ToList();
-        }
-
         static string Cell(Form3 form3, int row, string column)
         {
             return Convert.ToString(form3.grvFiles.Rows[row].Cells[column].Value);
@@ -118,7 +111,7 @@ namespace DocumentUploader.Tests
                         CustomField(form3, "bridevik_receiveddate", "2026-12-05", "");
                     });
                     Assert.Contains("Finished! All files have been uploaded!", form.tbLog.Text);
-                    List<Entity> drawings = Records(session, "bridevik_drawing").Where(e => ((string)e["bridevik_number"]).StartsWith("D-20")).ToList();
+                    List<Entity> drawings = session.Records("bridevik_drawing").Where(e => ((string)e["bridevik_number"]).StartsWith("D-20")).ToList();
                     Assert.Equal(new[] { "Ground Floor Plan", "Roof Plan Level 3" }, drawings.Select(e => (string)e["bridevik_name"]));
                     Assert.Equal("2", drawings[0]["bridevik_revision"]);
                     Assert.Equal("Ground Floor Plan", drawings[0]["bridevik_title"]);
@@ -151,13 +144,13 @@ namespace DocumentUploader.Tests
                     form.addFile(Image(session, "i1.png", "Invoice No: INV-9", "Date: 2026-11-20", "Total: 1250.50", "PO No: 4500"));
                     form.addFile(Image(session, "i2.png", "Invoice No: INV-10", "Total: 80", "PO No: SC-77"));
                     OcrUpload(form, form3 => { });
-                    List<Entity> invoices = Records(session, "bridevik_scannedinvoice");
+                    List<Entity> invoices = session.Records("bridevik_scannedinvoice");
                     Assert.Equal(new[] { "INV-9", "INV-10" }, invoices.Select(e => (string)e["bridevik_invoice"]));
                     Assert.Equal(1250.50m, invoices[0]["bridevik_amount"]);
                     Assert.Equal(new DateTime(2026, 11, 20), ((DateTime)invoices[0]["bridevik_invoicedate"]).ToLocalTime());
-                    Assert.Equal(Records(session, "bridevik_purchaseorder")[0].Id, ((EntityReference)invoices[0]["bridevik_purchaseorderid"]).Id);
+                    Assert.Equal(session.Records("bridevik_purchaseorder")[0].Id, ((EntityReference)invoices[0]["bridevik_purchaseorderid"]).Id);
                     Assert.False(invoices[1].Contains("bridevik_purchaseorderid"));
-                    Assert.Equal(Records(session, "bridevik_subcontract")[0].Id, ((EntityReference)invoices[1]["bridevik_subcontractid"]).Id);
+                    Assert.Equal(session.Records("bridevik_subcontract")[0].Id, ((EntityReference)invoices[1]["bridevik_subcontractid"]).Id);
                     form.Dispose();
                 });
             }
@@ -185,7 +178,7 @@ namespace DocumentUploader.Tests
                     });
                     Assert.Contains("Finished! All files have been uploaded!", form.tbLog.Text);
                     Assert.Contains("Skipping upload of file", form.tbLog.Text);
-                    List<Entity> documents = Records(session, "bridevik_managed_document");
+                    List<Entity> documents = session.Records("bridevik_managed_document");
                     Assert.Equal("5", documents.Single(e => (string)e["bridevik_number"] == "MD-7")["bridevik_revnumber"]);
                     List<Entity> md1 = documents.Where(e => (string)e["bridevik_number"] == "MD-1").ToList();
                     Assert.Equal(new[] { "1", "4" }, md1.Select(e => (string)e["bridevik_revnumber"]));
@@ -212,13 +205,13 @@ namespace DocumentUploader.Tests
                     form.addFile(Image(session, "s1.png", "Revision: 2"));
                     OcrUpload(form, form3 => form3.grvFiles.Rows[0].Cells["colRevExisting"].Value = "S-1 Steel Shop Drawings");
                     Assert.Contains("Finished! All files have been uploaded!", form.tbLog.Text);
-                    List<Entity> submittals = Records(session, "bridevik_submittal");
+                    List<Entity> submittals = session.Records("bridevik_submittal");
                     Assert.True((bool)submittals[0]["bridevik_closed"]);
                     Assert.Equal("2", submittals[1]["bridevik_revision"]);
-                    List<Entity> items = Records(session, "bridevik_submittalitem");
+                    List<Entity> items = session.Records("bridevik_submittalitem");
                     Assert.True((bool)items[0]["bridevik_finalized"]);
                     Assert.Equal("2", items[1]["bridevik_revision"]);
-                    Entity package = Records(session, "bridevik_submittalpackageitem").Last();
+                    Entity package = session.Records("bridevik_submittalpackageitem").Last();
                     Assert.Equal(submittals[1].Id, ((EntityReference)package["bridevik_submittalpackageid"]).Id);
                     Assert.Equal(items[1].Id, ((EntityReference)package["bridevik_submittalitemid"]).Id);
                     form.Dispose();

@@ -38,14 +38,6 @@ namespace DocumentUploader.Tests
             UI.Pump(() => form.bgWorker == null);
         }
 
-        static List<Entity> Records(Session session, string entity)
-        {
-            Organization organization = new Organization(session.OrganizationPath);
-            QueryExpression query = new QueryExpression(entity) { ColumnSet = new ColumnSet(true) };
-            query.AddOrder("createdon", OrderType.Ascending);
-            return organization.RetrieveMultiple(query).Entities.ToList();
-        }
-
         string Stored(Session session, string entity, Guid id, string name)
         {
             string path = Path.Combine(session.UploadsFolder, entity, id.ToString(), name);
@@ -73,9 +65,9 @@ namespace DocumentUploader.Tests
                     form.rbCreateNewPerFile.Checked = true;
                     Upload(form);
                     AssertAllUploaded(form);
-                    List<Entity> created = Records(session, "bridevik_drawing").Where(e => ((string)e["bridevik_name"]).StartsWith("File")).ToList();
+                    List<Entity> created = session.Records("bridevik_drawing").Where(e => ((string)e["bridevik_name"]).StartsWith("File")).ToList();
                     Assert.Equal(new[] { "File \"a.txt\"", "File \"b.txt\"" }, created.Select(e => (string)e["bridevik_name"]));
-                    Assert.All(created, e => Assert.Equal("Harbour Bridge", Records(session, "bridevik_project").Single(p => p.Id == ((EntityReference)e["bridevik_projectid"]).Id)["bridevik_name"]));
+                    Assert.All(created, e => Assert.Equal("Harbour Bridge", session.Records("bridevik_project").Single(p => p.Id == ((EntityReference)e["bridevik_projectid"]).Id)["bridevik_name"]));
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", created[0].Id, "a.txt"));
                     Assert.Equal("content of b.txt", Stored(session, "bridevik_drawing", created[1].Id, "b.txt"));
                     form.Dispose();
@@ -105,7 +97,7 @@ namespace DocumentUploader.Tests
                     form.rbCreateNewForAll.Checked = true;
                     Upload(form);
                     AssertAllUploaded(form);
-                    Entity created = Records(session, "bridevik_drawing").Single(e => ((string)e["bridevik_name"]).StartsWith("Files uploaded on "));
+                    Entity created = session.Records("bridevik_drawing").Single(e => ((string)e["bridevik_name"]).StartsWith("Files uploaded on "));
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", created.Id, "a.txt"));
                     Assert.Equal("content of b.txt", Stored(session, "bridevik_drawing", created.Id, "b.txt"));
                     form.Dispose();
@@ -126,7 +118,7 @@ namespace DocumentUploader.Tests
                     PickExisting(form, "D-100 General Arrangement");
                     Upload(form);
                     AssertAllUploaded(form);
-                    Guid d100 = Records(session, "bridevik_drawing").Single(e => (string)e["bridevik_number"] == "D-100").Id;
+                    Guid d100 = session.Records("bridevik_drawing").Single(e => (string)e["bridevik_number"] == "D-100").Id;
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", d100, "a.txt"));
                     Assert.Equal("content of b.txt", Stored(session, "bridevik_drawing", d100, "b.txt"));
                     form.Dispose();
@@ -147,7 +139,7 @@ namespace DocumentUploader.Tests
                     PickExisting(form, "D-100 General Arrangement");
                     Upload(form);
                     AssertAllUploaded(form);
-                    List<Entity> d100 = Records(session, "bridevik_drawing").Where(e => (string)e["bridevik_number"] == "D-100").ToList();
+                    List<Entity> d100 = session.Records("bridevik_drawing").Where(e => (string)e["bridevik_number"] == "D-100").ToList();
                     Assert.Equal(2, d100.Count);
                     Assert.True((bool)d100[0]["bridevik_finalized"]);
                     Assert.Equal("4", d100[1]["bridevik_revision"]);
@@ -155,8 +147,8 @@ namespace DocumentUploader.Tests
                     Assert.False(d100[1].Contains("bridevik_drawing_filename"));
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", d100[1].Id, "a.txt"));
                     Assert.Equal("content of b.txt", Stored(session, "bridevik_drawing", d100[1].Id, "b.txt"));
-                    Assert.Single(Records(session, "bridevik_drawingsendcontact").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id));
-                    Assert.Single(Records(session, "bridevik_drawingchangenotification").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id && (bool)e["bridevik_donotsend"]));
+                    Assert.Single(session.Records("bridevik_drawingsendcontact").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id));
+                    Assert.Single(session.Records("bridevik_drawingchangenotification").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id && (bool)e["bridevik_donotsend"]));
                     form.Dispose();
                 });
             }
@@ -181,7 +173,7 @@ namespace DocumentUploader.Tests
                         Upload(form);
                         Assert.Empty(form.a_filenames);
                     }
-                    List<Entity> drawings = Records(session, "bridevik_drawing");
+                    List<Entity> drawings = session.Records("bridevik_drawing");
                     Assert.Equal("???", drawings.Last(e => (string)e["bridevik_number"] == "D-101")["bridevik_revision"]);
                     Assert.Equal("1", drawings.Last(e => (string)e["bridevik_number"] == "D-102")["bridevik_revision"]);
                     form.Dispose();

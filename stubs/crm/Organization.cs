@@ -66,9 +66,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             OrganizationDetail detail = new OrganizationDetail();
             Set(detail, "FriendlyName", Root.GetAttribute("friendlyname"));
             Set(detail, "UniqueName", Root.GetAttribute("uniquename"));
-            Set(detail, "UrlName", Root.GetAttribute("uniquename"));
             Set(detail, "OrganizationId", new Guid(Root.GetAttribute("id")));
-            Set(detail, "OrganizationVersion", Root.GetAttribute("version"));
             Set(detail, "Endpoints", new EndpointCollection());
             detail.Endpoints.Add(EndpointType.WebApplication, Url + "/");
             detail.Endpoints.Add(EndpointType.OrganizationService, Url + "/XRMServices/2011/Organization.svc");
@@ -102,34 +100,29 @@ namespace Microsoft.Xrm.Tooling.Connector
             string name = e.GetAttribute("name");
             EntityMetadata meta = new EntityMetadata();
             Set(meta, "LogicalName", name);
-            Set(meta, "SchemaName", name);
             Set(meta, "MetadataId", (Guid?)NameId(name));
             Set(meta, "ObjectTypeCode", (int?)int.Parse(e.GetAttribute("typecode")));
             Set(meta, "DisplayName", Text(e.GetAttribute("displayname")));
             Set(meta, "DisplayCollectionName", Text(e.GetAttribute("collectionname")));
-            Set(meta, "PrimaryIdAttribute", name + "id");
             Set(meta, "PrimaryNameAttribute", e.GetAttribute("primaryname"));
             Set(meta, "IsImportable", (bool?)(e.GetAttribute("importable") == "1"));
 
             List<AttributeMetadata> attributes = new List<AttributeMetadata>();
             List<OneToManyRelationshipMetadata> lookups = new List<OneToManyRelationshipMetadata>();
-            attributes.Add(BuildAttribute(name, name + "id", "Uniqueidentifier", null));
-            attributes.Add(BuildAttribute(name, "createdon", "DateTime", null));
-            attributes.Add(BuildAttribute(name, "modifiedon", "DateTime", null));
-            attributes.Add(BuildAttribute(name, "statecode", "State", null));
-            attributes.Add(BuildAttribute(name, "statuscode", "Status", null));
+            attributes.Add(BuildAttribute(name + "id", "Uniqueidentifier", null));
+            attributes.Add(BuildAttribute("createdon", "DateTime", null));
+            attributes.Add(BuildAttribute("modifiedon", "DateTime", null));
+            attributes.Add(BuildAttribute("statecode", "State", null));
+            attributes.Add(BuildAttribute("statuscode", "Status", null));
             foreach (XmlElement a in e.SelectNodes("attribute"))
             {
-                attributes.Add(BuildAttribute(name, a.GetAttribute("name"), a.GetAttribute("type"), a));
+                attributes.Add(BuildAttribute(a.GetAttribute("name"), a.GetAttribute("type"), a));
                 if (a.GetAttribute("type") == "Lookup")
                 {
                     bool parental = a.GetAttribute("parental") == "1";
                     lookups.Add(new OneToManyRelationshipMetadata
                     {
-                        SchemaName = name + "_" + a.GetAttribute("name"),
                         ReferencedEntity = a.GetAttribute("target"),
-                        ReferencedAttribute = a.GetAttribute("target") + "id",
-                        ReferencingEntity = name,
                         ReferencingAttribute = a.GetAttribute("name"),
                         CascadeConfiguration = new CascadeConfiguration
                         {
@@ -148,7 +141,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             return meta;
         }
 
-        static AttributeMetadata BuildAttribute(string entity, string name, string type, XmlElement a)
+        static AttributeMetadata BuildAttribute(string name, string type, XmlElement a)
         {
             AttributeMetadata attr;
             switch (type)
@@ -172,9 +165,6 @@ namespace Microsoft.Xrm.Tooling.Connector
                 default: throw new NotSupportedException("Attribute type " + type);
             }
             Set(attr, "LogicalName", name);
-            Set(attr, "SchemaName", name);
-            Set(attr, "EntityLogicalName", entity);
-            Set(attr, "MetadataId", (Guid?)NameId(entity + "." + name));
             Set(attr, "DisplayName", Text(a == null ? name : a.GetAttribute("displayname")));
             Set(attr, "AttributeType", (AttributeTypeCode?)Enum.Parse(typeof(AttributeTypeCode), type));
             Set(attr, "AttributeTypeName", typeof(AttributeTypeDisplayName).GetField(type + "Type", BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase).GetValue(null));
@@ -459,8 +449,6 @@ namespace Microsoft.Xrm.Tooling.Connector
             {
                 response = new WhoAmIResponse();
                 response.Results["UserId"] = UserId;
-                response.Results["OrganizationId"] = new Guid(Root.GetAttribute("id"));
-                response.Results["BusinessUnitId"] = Guid.Empty;
             }
             else if (request is SetStateRequest)
             {
