@@ -376,10 +376,11 @@ namespace Microsoft.Xrm.Tooling.Connector
                 }
                 Root.AppendChild(r);
             }
+            // Written beside the file and then put in its place, so that the Tools page stand-in,
+            // which reads the file, never sees half of it.
             string temp = _path + ".tmp";
             _doc.Save(temp);
-            File.Copy(temp, _path, true);
-            File.Delete(temp);
+            File.Replace(temp, _path, null);
         }
 
         public Guid Create(Entity entity)
