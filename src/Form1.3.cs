@@ -533,7 +533,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                         webrequest.ContentLength = a_filecontent[processingFileIndex].Length;
                         webrequest.Headers["X_FILENAME"] = a_filenames[processingFileIndex];
-                        // -1 means infinite, so a large file or a slow server blocks the UI thread
+                        // -1 means infinite, so a large file or a slow server blocks the upload thread
                         // until the transfer ends.
                         webrequest.Timeout = -1;
                         webrequest.ReadWriteTimeout = -1;

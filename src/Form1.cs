@@ -433,6 +433,13 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
         public void logWrite(string s, bool newline)
         {
+            // The upload's worker thread hands its lines to the UI thread: a text box scrolls
+            // only on the thread that made it.
+            if (tbLog.InvokeRequired)
+            {
+                tbLog.Invoke((System.Windows.Forms.MethodInvoker)(() => logWrite(s, newline)));
+                return;
+            }
             tbLog.AppendText(s + (newline ? "\r\n" : ""));
             // DoEvents pumps pending messages so each line shows at once during long work. Other
             // queued event handlers can also run at this point.

@@ -107,6 +107,40 @@ namespace DocumentUploader.Tests
             }
         }
 
+        /// <summary>
+        /// Waits from the test's thread, with the UI thread left in its message loop, as the program
+        /// waits for an upload. When until does not hold in time, the UI thread may stand still in
+        /// Mono's X11 driver while another thread waits there for a NoExpose event that never comes:
+        /// the event is then sent to window until until holds, so that the run goes on. True when
+        /// until held in time.
+        /// </summary>
+        public static bool WaitInLoop(Func<bool> until, IntPtr window, int milliseconds = 60000)
+        {
+            if (SpinWait.SpinUntil(until, milliseconds)) return true;
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            long[] noExpose = new long[24];
+            noExpose[0] = 14;
+            noExpose[4] = (long)window;
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!until() && sw.ElapsedMilliseconds < milliseconds)
+            {
+                XSendEvent(display, window, false, IntPtr.Zero, noExpose);
+                XFlush(display);
+                Thread.Sleep(50);
+            }
+            XCloseDisplay(display);
+            return false;
+        }
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        static extern IntPtr XOpenDisplay(IntPtr name);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        static extern int XFlush(IntPtr display);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+        static extern int XCloseDisplay(IntPtr display);
+
         public static void Click(Control control)
         {
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });

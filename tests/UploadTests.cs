@@ -86,16 +86,26 @@ namespace DocumentUploader.Tests
         }
 
         [Fact]
-        public void Action2_CreatesOneRecordForAllFiles()
+        public void Action2_CreatesOneRecordForAllFiles_WhileTheUIThreadWaitsInItsLoop_WithTheLogScrolling()
         {
             using (Session session = new Session())
             {
                 session.StartTools();
+                Form1 form = null;
+                IntPtr window = IntPtr.Zero;
                 UI.Run(() =>
                 {
-                    Form1 form = Prepare(session, "a.txt", "b.txt");
+                    form = Prepare(session, "a.txt", "b.txt");
                     form.rbCreateNewForAll.Checked = true;
-                    Upload(form);
+                    UI.Click(form.btnLog);
+                    for (int i = 0; i < 40; i++) form.logWrite("line " + i);
+                    window = form.tbLog.Handle;
+                    UI.Click(form.btnProcess);
+                });
+                // As in the program, the UI thread is back in its message loop during the upload.
+                Assert.True(UI.WaitInLoop(() => form.bgWorker == null, window), "The upload did not end in time");
+                UI.Run(() =>
+                {
                     AssertAllUploaded(form);
                     Entity created = session.Records("bridevik_drawing").Single(e => ((string)e["bridevik_name"]).StartsWith("Files uploaded on "));
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", created.Id, "a.txt"));
