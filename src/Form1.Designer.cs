@@ -521,13 +521,13 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // 
             this.tbLog.Location = new System.Drawing.Point(8, 374);
             this.tbLog.Name = "tbLog";
-            this.tbLog.Size = new System.Drawing.Size(608, 180);
+            this.tbLog.Size = new System.Drawing.Size(608, 150);
             this.tbLog.TabIndex = 38;
             this.tbLog.Multiline = true;
             this.tbLog.ReadOnly = true;
             this.tbLog.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.tbLog.Visible = false;
-            this.tbLog.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
+            this.tbLog.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
             // 
             // Form1
             // 

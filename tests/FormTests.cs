@@ -95,6 +95,7 @@ namespace DocumentUploader.Tests
                     UI.Click(form.btnLog);
                     Assert.Equal(600, form.Height);
                     Assert.True(form.tbLog.Visible);
+                    Assert.True(form.tbLog.Bottom <= form.ClientSize.Height, "The log box ends at " + form.tbLog.Bottom + ", below the window's client area (" + form.ClientSize.Height + ").");
                     UI.Click(form.btnLog);
                     Assert.Equal(407, form.Height);
                     Assert.False(form.tbLog.Visible);
