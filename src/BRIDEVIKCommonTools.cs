@@ -342,7 +342,22 @@ public class BRIDEVIKCommonTools
             RetrieveMultipleRequest emailRetrieveRequest = new RetrieveMultipleRequest();
             emailRetrieveRequest.Query = query;
             RetrieveMultipleResponse emailQueryResponseResults = (RetrieveMultipleResponse)service.Execute(emailRetrieveRequest);
-            return emailQueryResponseResults.EntityCollection;
+            // Without paging info every page the server holds is read, following its paging cookie.
+            EntityCollection entity_collection = emailQueryResponseResults.EntityCollection;
+            if (pageinfo == null)
+            {
+                query.PageInfo = new PagingInfo { PageNumber = 1 };
+                EntityCollection page = entity_collection;
+                while (page.MoreRecords)
+                {
+                    query.PageInfo.PageNumber++;
+                    query.PageInfo.PagingCookie = page.PagingCookie;
+                    page = ((RetrieveMultipleResponse)service.Execute(emailRetrieveRequest)).EntityCollection;
+                    entity_collection.Entities.AddRange(page.Entities);
+                }
+                entity_collection.MoreRecords = false;
+            }
+            return entity_collection;
 
             #endregion
         }
@@ -601,16 +616,16 @@ public class BRIDEVIKCommonTools
     }
 
     /// <summary>
-    /// "&amp;amp;" is decoded first here, so text such as "&amp;amp;lt;" comes out as "&lt;" rather
-    /// than "&amp;lt;".
+    /// "&amp;amp;" is decoded last, so text such as "&amp;amp;lt;" comes out as "&amp;lt;", the
+    /// text that StringToXMLAdjustment escaped.
     /// </summary>
     public static string XMLToStringAdjustment(string s)
     {
-        string xmlstr = s.Replace("&amp;", "&")
-                        .Replace("&lt;", "<")
+        string xmlstr = s.Replace("&lt;", "<")
                         .Replace("&gt;", ">")
                         .Replace("&quot;", "\"")
                         .Replace("&apos;", "'")
+                        .Replace("&amp;", "&")
                         ;
         return xmlstr;
     }
@@ -650,6 +665,7 @@ public class BRIDEVIKCommonTools
                     }
                 }
             }
+            regKey.Close();
         }
         return servername;
     }

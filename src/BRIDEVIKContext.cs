@@ -49,9 +49,8 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
             // systemuser is our system's "user" - we need to refer to attributes by systemuser["YourValue"]
             _systemuser = _service.Retrieve("systemuser", new Guid(_userId), columns);
-            // Throws if the retrieved user has no domainname value, so construction fails for such
-            // users.
-            _Domainname = _systemuser["domainname"].ToString();
+            // A user with no domainname value, such as an application user, gets "".
+            _Domainname = _systemuser.Contains("domainname") ? _systemuser["domainname"].ToString() : "";
 
             _isUserAdmin = BRIDEVIKCommonTools.UserHasRole(_service, "System Administrator");
             _bridevikSettings = BRIDEVIKCommonTools.GetEntityById(_service, "bridevik_setting");
@@ -108,7 +107,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
             if (_sqlConnection != null)
             {
-                if (impersonate != _impersonated)
+                if ((_isOffline ? false : impersonate) != _impersonated)
                 {
                     DisconnectFromSQL();
                 }

@@ -208,6 +208,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 				if (key != null)
 				{
 					key.SetValue("LastOrg", orgName);
+					key.Close();
 				}
 
 				cmbOrg_index_old = cmbOrg.SelectedIndex;
@@ -242,6 +243,9 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 				logWrite("Connecting to Organization \"" + orgName + "\" ... ", false);
 				try
 				{
+					// A service left from the organization selected before is dropped, so the
+					// selected one is connected.
+					service = null;
 					ConnectToCrmService();
 
 					logWrite("");
@@ -391,6 +395,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 							// Names are lowercased to match the logical names.
 							entities_backlisted.Add(subkey_name.ToLower());
 						}
+						reg_key_ent.Close();
 					}
 
 					int lastEntity_index = -1;
@@ -515,6 +520,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 				if (key != null)
 				{
 					key.SetValue("LastEntity", entityname);
+					key.Close();
 				}
 
 				entity_displayname = ent[0];
@@ -613,7 +619,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 							lookupname = lookup.ReferencingAttribute.ToLower().Trim();
 							refentname = lookup.ReferencedEntity.ToLower().Trim();
 
-							if (lookupname != "" && refentname != "")
+							if (lookupname != "" && refentname != "" && a_parentsettings.Count < 4)
 							{
 								// a_parentlookups, a_parentsettings, a_parentrecords and
 								// a_parentparents are parallel lists. They must always be appended
@@ -714,7 +720,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 							// A lookup already found through the cascade check keeps its entry and
 							// its mandatory flag. A numeration-setting slot only adds lookups not
 							// seen yet, so the same lookup never appears twice.
-							if (a_parentlookups.IndexOf(lookupname) < 0)
+							if (a_parentlookups.IndexOf(lookupname) < 0 && a_parentsettings.Count < 4)
 							{
 								a_parentlookups.Add(lookupname);
 								a_parentsettings.Add(new string[] { pm, lookupname, refentname });
@@ -747,8 +753,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 				else
 				{
 					// Parent i is bound to the controls lbParent(i+1) and cmbParent(i+1). The form
-					// has only four of each, so more than four parents would make Controls.Find
-					// return an empty array and index [0] would throw.
+					// has only four of each, so parents beyond the fourth are not added above.
 					for (int i = 0; i < a_parentsettings.Count; i++)
 					{
 						logWrite("");

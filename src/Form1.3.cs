@@ -550,6 +550,8 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         Stream answer = webResponse.GetResponseStream();
                         StreamReader _post = new StreamReader(answer);
                         string strResult = _post.ReadToEnd().Trim();
+                        // Closing the reader releases the connection before the reply is parsed.
+                        _post.Close();
                         
                         // An empty reply leaves flag false with no error text, so only "FAILED!"
                         // is logged.

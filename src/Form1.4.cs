@@ -646,6 +646,8 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                 StreamReader reader_resources = new StreamReader(dataStream_resources);
                 string s_resources = reader_resources.ReadToEnd().Trim();
+                // Closing the reader releases the connection before the reply is parsed.
+                reader_resources.Close();
 
                 if (s_resources != "")
                 {

@@ -45,8 +45,8 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                 int tryAUTOSELECTIDX = -1;
 
                                 bool morerecords = false;
-                                // The flag is set before the call, so an exception later leaves it
-                                // set along with the filter cached at 47.
+                                // The flag is set before the call; an exception later clears it in
+                                // the catch below, so the next keystroke queries again.
                                 dlExistingRecords = true;
                                 ((ComboBox)sender).BackColor = requestingrecords_color;
                                 logWrite("Getting existing " + this.qpExistingRecords.entityname + " records containing \"" + filter + "\" ...", false);
@@ -209,11 +209,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     }
                                     else
                                     {
-                                        // && binds tighter than ||. The combo auto-selects when
-                                        // exactly one record came back and its name equals the
-                                        // typed text ignoring case, or whenever a 36-character
-                                        // GUID was carried in.
-                                        selectoption = matchcount == 1 && esExistingRecords.Count == 1 || selectedGUID.Length == 36;
+                                        // The combo auto-selects when exactly one record came back
+                                        // and its name equals the typed text ignoring case, or
+                                        // when the record of a carried 36-character GUID is found.
+                                        selectoption = matchcount == 1 && (esExistingRecords.Count == 1 || selectedGUID.Length == 36);
                                         if (selectoption)
                                         {
                                             ((ComboBox)sender).BackColor = selectedrecords_color;
@@ -453,7 +452,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     }
                                     else
                                     {
-                                        selectoption = matchcount == 1 && esParents[tag - 1].Count == 1 || selectedGUID.Length == 36;
+                                        selectoption = matchcount == 1 && (esParents[tag - 1].Count == 1 || selectedGUID.Length == 36);
                                         if (selectoption)
                                         {
                                             ((ComboBox)sender).BackColor = selectedrecords_color;
@@ -516,7 +515,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             catch (Exception ex)
             {
               // Any failure, including a missing cmbParentN control or createdon value, ends up
-              // here and is only logged. The combo keeps whatever state it had reached.
+              // here and is logged. The combo keeps whatever state it had reached, and its search
+              // runs again at the next keystroke.
+              if (tag == 0) dlExistingRecords = false;
+              else if (tag > 0 && tag <= 4) dlParents[tag - 1] = false;
               logWrite("Exception in GetFilteredRecord" + tag.ToString() + " function: " + ex.Message);
               logWrite("");
             }
@@ -639,6 +641,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                                     if (a_parentparents[i][j][2] == a_parentsettings[tag - 1][2])
                                                     {
                                                         Control[] ctrls = Controls.Find("cmbParent" + (i + 1).ToString(), true);
+                                                        dlParents[i] = false;
                                                         GetFilteredRecords(ctrls[0], i + 1, false);
                                                         break;
                                                     }

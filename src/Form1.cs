@@ -655,6 +655,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 bgWorker.Dispose();
                 bgWorker = null;
                 btnAdd.Enabled = true;
+                this.AllowDrop = true;
                 btnRemove.Enabled = true;
                 btnOCR.Enabled = true;
                 btnSettings.Enabled = true;
@@ -717,6 +718,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 if ((regKeyEntities != null))
                 {
                     regKeyEntities.SetValue(entityname, val);
+                    regKeyEntities.Close();
                 }
             }
         }
@@ -730,6 +732,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 // If no value is stored for the entity, this is null and no radio button changes.
                 // A value stored as a non-string type makes this cast throw InvalidCastException.
                 string val = (string)regKeyEntities.GetValue(entityname);
+                regKeyEntities.Close();
                 //
                 switch (val)
                 {
@@ -834,6 +837,9 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         btnProcess.Enabled = false;
                         btnOCR.Enabled = false;
                         btnAdd.Enabled = false;
+                        // Files dropped during the upload would change the lists the worker
+                        // takes them from.
+                        this.AllowDrop = false;
                         btnRemove.Enabled = false;
                         btnSettings.Enabled = false;
                         btnLog.Enabled = false;

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Description;
@@ -279,7 +280,8 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             regkey_profile.SetValue("UserName", tbUserName.Text.Trim());
             if (cbSavePassword.Checked)
             {
-                regkey_profile.SetValue("Password", tbPassword.Text.Trim());
+                // The saved password is encrypted for the current user (DPAPI) and kept as Base64.
+                regkey_profile.SetValue("Password", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(tbPassword.Text.Trim()), null, DataProtectionScope.CurrentUser)));
             }
             else
             {
@@ -290,6 +292,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             }
             regkey_profile.SetValue("Domain", tbDomain.Text.Trim());
             regkey_profile.SetValue("SavePassword", (cbSavePassword.Checked ? 1 : 0));
+            regkey_profile.Close();
 
             string lastentity = "";
             int newentityindex = -1;
@@ -354,6 +357,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         }
 
                     }
+                    regkey_entities.Close();
                 }
             }
 
@@ -567,8 +571,18 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                     tbUserName.Text = (string)regkey_profile.GetValue("UserName", "");
                     tbPassword.Text = (string)regkey_profile.GetValue("Password", "");
+                    try
+                    {
+                        tbPassword.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(tbPassword.Text), null, DataProtectionScope.CurrentUser));
+                    }
+                    catch
+                    {
+                        // An empty value, or a password saved before in plain text, is kept as it
+                        // is; the next save encrypts it.
+                    }
                     tbDomain.Text = (string)regkey_profile.GetValue("Domain", "");
                     cbSavePassword.Checked = ((int)regkey_profile.GetValue("SavePassword", 0) == 1);
+                    regkey_profile.Close();
 
                     Application.DoEvents();
                     // A profile connects at once when it needs no typed password or has one saved.
@@ -683,12 +697,13 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 //==========
 
                 // ==== Read data from form and save Start ====
-                SaveSettings();
+                // Without a server name there is no profile name, so nothing is saved.
+                if (tbServerName.Text.Trim() != "") SaveSettings();
 
                 // Validation 1 Start
                 bool isbreak = false;
                 // SaveSettings has already run, so the profile is written, and possibly renamed,
-                // even when a check below stops the connect.
+                // even when a credentials check below stops the connect.
                 if (tbServerName.Text.Trim() == "")
                 {
                     MessageBox.Show("Please specify Server Name!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -880,6 +895,13 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                     }
 
+                }
+                else if (_MainForm.authMode > 0)
+                {
+                    // With the Domain field filled, a user name that already holds its domain
+                    // ("user@domain" or "domain\user") is used as it is.
+                    pos = _MainForm.UserName.IndexOf("@");
+                    if (pos < 0) pos = _MainForm.UserName.IndexOf("\\");
                 }
                 string s = "";
                 if (_MainForm.isClientSecret == false)

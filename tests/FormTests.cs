@@ -53,6 +53,8 @@ namespace DocumentUploader.Tests
                     Assert.Equal(-1, form.cmbParent1.SelectedIndex);
                     Assert.Equal("harb", form.cmbParent1.Text);
                     Assert.Equal(4, form.cmbParent1.SelectionStart);
+                    UI.Type(form.cmbParent2, "design");
+                    Assert.Equal(3, form.cmbParent2.Items.Count);
 
                     // An exact unique name selects that record, not the item before it.
                     UI.Type(form.cmbParent1, "");
@@ -61,7 +63,10 @@ namespace DocumentUploader.Tests
                     UI.Type(form.cmbParent1, "");
                     UI.Type(form.cmbParent1, "harbour bridge");
                     Assert.Equal("Harbour Bridge", form.cmbParent1.SelectedItem.ToString());
+                    // A phase typed before the project is searched again when the project is picked.
                     UI.Pick(form.cmbParent1, 1);
+                    Assert.Equal(2, form.cmbParent2.Items.Count);
+                    UI.Type(form.cmbParent2, "");
 
                     // Two phases are named Design; the project picked first leaves one.
                     UI.Type(form.cmbParent2, "design");

@@ -61,6 +61,9 @@ namespace DocumentUploader.Tests
             Assert.Equal(new[] { "D-102 Details" }, Names(second.Entities));
             Assert.Equal(3, second.TotalRecordCount);
             Assert.Empty(BRIDEVIKCommonTools.GetEntities(service, "", null, null, null, 0, false, null).Entities);
+            // Without paging info every page of the server is read.
+            service.PageSize = 2;
+            Assert.Equal(3, BRIDEVIKCommonTools.GetEntities(service, "bridevik_drawing", null, name, byName, 0).Count);
 
             Guid d101 = Id("bridevik_drawing", "bridevik_number", "D-101");
             Assert.Equal("D-101 Sections", BRIDEVIKCommonTools.GetEntityById(service, "bridevik_drawing", "{" + d101.ToString().ToUpper() + "}")["bridevik_name"]);
@@ -215,7 +218,7 @@ namespace DocumentUploader.Tests
 
             Assert.Equal("&lt;a href=&quot;x&quot;&gt;Tom &amp; Jerry&apos;s&lt;/a&gt;", BRIDEVIKCommonTools.StringToXMLAdjustment("<a href=\"x\">Tom & Jerry's</a>"));
             Assert.Equal("<a href=\"x\">Tom & Jerry's</a>", BRIDEVIKCommonTools.XMLToStringAdjustment("&lt;a href=&quot;x&quot;&gt;Tom &amp; Jerry&apos;s&lt;/a&gt;"));
-            Assert.Equal("<", BRIDEVIKCommonTools.XMLToStringAdjustment("&amp;lt;"));
+            Assert.Equal("&lt;", BRIDEVIKCommonTools.XMLToStringAdjustment("&amp;lt;"));
 
             Assert.True("Harbour Bridge".Contains("BRIDGE", StringComparison.OrdinalIgnoreCase));
             Assert.False("Harbour Bridge".Contains("BRIDGE", StringComparison.Ordinal));

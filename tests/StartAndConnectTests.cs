@@ -58,6 +58,10 @@ namespace DocumentUploader.Tests
 
                     Session.SelectEntity(form, "bridevik_drawing");
                     form.rbLinkAllToExisting.Checked = true;
+                    // The saved password is not kept in plain text.
+                    string saved = (string)Microsoft.Win32.Registry.CurrentUser.OpenSubKey(form.RegistryPathForProfiles + "\\bridevik.crm4.dynamics.com").GetValue("Password");
+                    Assert.NotEqual("", saved);
+                    Assert.DoesNotContain("sample-secret", saved);
                     form.Dispose();
 
                     // The profile made in Settings is picked once in the main window; the
@@ -105,6 +109,15 @@ namespace DocumentUploader.Tests
                     Assert.Contains("ERROR: Unable to login to Dynamics CRM: Authentication failed", form.tbLog.Text);
                     Assert.Equal("No connection could be made.  Please check the username and password before trying again.", messages.Last());
                     Assert.Equal(0, form.cmbOrg.Items.Count);
+
+                    // A user name that holds its domain is not given the Domain field again.
+                    settings.cmbProtocol.SelectedIndex = 0;
+                    settings.tbServerName.Text = "localhost";
+                    settings.tbUserName.Text = "jo@corp";
+                    settings.tbDomain.Text = "corp";
+                    UI.OnMessage(messages);
+                    UI.Click(settings.btnRetrieveOrganizations);
+                    Assert.Equal("jo@corp", form.UserName);
                     form.Dispose();
                 });
             }

@@ -272,6 +272,8 @@ namespace DocumentUploader.Tests
                     page.Start();
                     UI.Click(form.btnProcess);
                     UI.Pump(() => third.WaitOne(0));
+                    // No files are dropped into the queue while the upload takes them from it.
+                    Assert.False(form.AllowDrop);
                     UI.Click(form.btnProcess);
                     stopped.Set();
                     UI.Pump(() => form.bgWorker == null);
@@ -281,6 +283,7 @@ namespace DocumentUploader.Tests
                     Assert.Contains("Uploading process stopped by user!", form.tbLog.Text);
                     Assert.Equal(new[] { "a.txt", "b.txt" }, form.a_filenames);
                     Assert.Equal("1", form.lbFilesUploaded2.Text);
+                    Assert.True(form.AllowDrop);
                     form.Dispose();
                 });
             }

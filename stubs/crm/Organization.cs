@@ -28,6 +28,8 @@ namespace Microsoft.Xrm.Tooling.Connector
 
         public string Url { get; private set; }
         public Guid UserId { get; private set; }
+        /// <summary>The most records a page holds when a query gives no page size, as on a server.</summary>
+        public int PageSize { get; set; } = 5000;
 
         public Organization(string path)
         {
@@ -324,12 +326,10 @@ namespace Microsoft.Xrm.Tooling.Connector
             List<Entity> all = (ordered ?? found).ToList();
             EntityCollection result = new EntityCollection { EntityName = query.EntityName, TotalRecordCount = -1 };
             IEnumerable<Entity> page = all;
-            if (query.PageInfo != null && query.PageInfo.Count > 0)
-            {
-                int skip = (Math.Max(query.PageInfo.PageNumber, 1) - 1) * query.PageInfo.Count;
-                page = all.Skip(skip).Take(query.PageInfo.Count);
-                result.MoreRecords = all.Count > skip + query.PageInfo.Count;
-            }
+            int size = query.PageInfo != null && query.PageInfo.Count > 0 ? query.PageInfo.Count : PageSize;
+            int skip = (Math.Max(query.PageInfo != null ? query.PageInfo.PageNumber : 1, 1) - 1) * size;
+            page = all.Skip(skip).Take(size);
+            result.MoreRecords = all.Count > skip + size;
             if (query.PageInfo != null && query.PageInfo.ReturnTotalRecordCount) result.TotalRecordCount = all.Count;
             result.Entities.AddRange(page.Select(r => Copy(r, query.ColumnSet)));
             return result;
