@@ -325,10 +325,9 @@ namespace Microsoft.Xrm.Tooling.Connector
             }
             List<Entity> all = (ordered ?? found).ToList();
             EntityCollection result = new EntityCollection { EntityName = query.EntityName, TotalRecordCount = -1 };
-            IEnumerable<Entity> page = all;
             int size = query.PageInfo != null && query.PageInfo.Count > 0 ? query.PageInfo.Count : PageSize;
             int skip = (Math.Max(query.PageInfo != null ? query.PageInfo.PageNumber : 1, 1) - 1) * size;
-            page = all.Skip(skip).Take(size);
+            IEnumerable<Entity> page = all.Skip(skip).Take(size);
             result.MoreRecords = all.Count > skip + size;
             if (query.PageInfo != null && query.PageInfo.ReturnTotalRecordCount) result.TotalRecordCount = all.Count;
             result.Entities.AddRange(page.Select(r => Copy(r, query.ColumnSet)));
