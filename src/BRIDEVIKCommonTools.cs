@@ -339,11 +339,11 @@ public class BRIDEVIKCommonTools
                 }
             }
 
-            RetrieveMultipleRequest emailRetrieveRequest = new RetrieveMultipleRequest();
-            emailRetrieveRequest.Query = query;
-            RetrieveMultipleResponse emailQueryResponseResults = (RetrieveMultipleResponse)service.Execute(emailRetrieveRequest);
+            RetrieveMultipleRequest retrieveRequest = new RetrieveMultipleRequest();
+            retrieveRequest.Query = query;
+            RetrieveMultipleResponse retrieveResponse = (RetrieveMultipleResponse)service.Execute(retrieveRequest);
             // Without paging info every page the server holds is read, following its paging cookie.
-            EntityCollection entity_collection = emailQueryResponseResults.EntityCollection;
+            EntityCollection entity_collection = retrieveResponse.EntityCollection;
             if (pageinfo == null)
             {
                 query.PageInfo = new PagingInfo { PageNumber = 1 };
@@ -352,7 +352,7 @@ public class BRIDEVIKCommonTools
                 {
                     query.PageInfo.PageNumber++;
                     query.PageInfo.PagingCookie = page.PagingCookie;
-                    page = ((RetrieveMultipleResponse)service.Execute(emailRetrieveRequest)).EntityCollection;
+                    page = ((RetrieveMultipleResponse)service.Execute(retrieveRequest)).EntityCollection;
                     entity_collection.Entities.AddRange(page.Entities);
                 }
                 entity_collection.MoreRecords = false;
@@ -653,15 +653,15 @@ public class BRIDEVIKCommonTools
             string configdb = regKey.GetValue("configdb", "").ToString().Trim();
             if (configdb != "")
             {
-                string semi_colone_pos_str = configdb;
-                int semi_colone_pos_int = semi_colone_pos_str.IndexOf("Data Source=");
-                if (semi_colone_pos_int >= 0)
+                string datasource = configdb;
+                int pos = datasource.IndexOf("Data Source=");
+                if (pos >= 0)
                 {
-                    semi_colone_pos_str = semi_colone_pos_str.Substring(semi_colone_pos_int + "Data Source=".Length, semi_colone_pos_str.Length - semi_colone_pos_int - "Data Source=".Length).Trim();
-                    semi_colone_pos_int = semi_colone_pos_str.IndexOf(";");
-                    if (semi_colone_pos_int >= 0)
+                    datasource = datasource.Substring(pos + "Data Source=".Length, datasource.Length - pos - "Data Source=".Length).Trim();
+                    pos = datasource.IndexOf(";");
+                    if (pos >= 0)
                     {
-                        servername = semi_colone_pos_str.Substring(0, semi_colone_pos_int).Trim();
+                        servername = datasource.Substring(0, pos).Trim();
                     }
                 }
             }

@@ -398,7 +398,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             this.btnAdd.TabIndex = 24;
             this.btnAdd.Text = "Add Files";
             this.btnAdd.UseVisualStyleBackColor = true;
-            this.btnAdd.Click += new System.EventHandler(this.button1_Click);
+            this.btnAdd.Click += new System.EventHandler(this.btnAdd_Click);
             // 
             // btnRemove
             // 

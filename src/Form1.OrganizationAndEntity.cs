@@ -237,7 +237,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
 				Application.DoEvents();
 
-				bool succeess = false;
+				bool success = false;
 				string entities_error = "";
 
 				logWrite("Connecting to Organization \"" + orgName + "\" ... ", false);
@@ -310,12 +310,12 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
 					if (entities_error == "")
 					{
-						succeess = GetEntitiesList();
+						success = GetEntitiesList();
 
 						// If the fast entity list fails, every entity's metadata is fetched and
 						// filtered to the importable ones. This fallback counts as success even
 						// when it finds no entities.
-						if (!succeess)
+						if (!success)
 						{
 							logWrite("");
 
@@ -360,17 +360,17 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 								}
 							}
 
-							succeess = true;
+							success = true;
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					succeess = false;
+					success = false;
 					entities_error = ex.Message;
 				}
 
-				if (!succeess)
+				if (!success)
 				{
 					logWrite("Failed!");
 					logWrite("ERROR: " + entities_error);
@@ -383,7 +383,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 					Comparison<string[]> myComparison = new Comparison<string[]>(CompareEntities);
 					a_entities.Sort(myComparison);
 
-					List<string> entities_backlisted = new List<string>();
+					List<string> entities_checked = new List<string>();
 
 					RegistryKey reg_key_ent = Registry.CurrentUser.OpenSubKey(RegistryPathForEntities);
 					if (reg_key_ent != null)
@@ -393,7 +393,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 							// Each registry value name under the entities key marks an entity as
 							// checked, and checked entities are the only ones listed in cmbEntity.
 							// Names are lowercased to match the logical names.
-							entities_backlisted.Add(subkey_name.ToLower());
+							entities_checked.Add(subkey_name.ToLower());
 						}
 						reg_key_ent.Close();
 					}
@@ -402,7 +402,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
 					foreach (var row in a_entities)
 					{
-						bool checked_flag = entities_backlisted.IndexOf(row[1]) < 0 ? false : true;
+						bool checked_flag = entities_checked.IndexOf(row[1]) < 0 ? false : true;
 
 						form2.clbEntities.Items.Add(new ComboBoxItem((string)row[0], row), checked_flag);
 

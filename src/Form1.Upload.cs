@@ -101,12 +101,12 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     {
                                         // This relies on controls named cmbParent1..cmbParentN
                                         // existing, one for each a_parentsettings entry in the
-                                        // same order. If one is missing, selparent1[0] throws and
+                                        // same order. If one is missing, cmbParentN[0] throws and
                                         // the file fails.
-                                        Control[] selparent1 = Controls.Find("cmbParent" + (i + 1).ToString(), true);
-                                        if (((ComboBox)selparent1[0]).SelectedIndex > 0)
+                                        Control[] cmbParentN = Controls.Find("cmbParent" + (i + 1).ToString(), true);
+                                        if (((ComboBox)cmbParentN[0]).SelectedIndex > 0)
                                         {
-                                            filter.Add(new string[2] { a_parentsettings[i][1], ((ComboBoxItem)((ComboBox)selparent1[0]).SelectedItem).Value.ToString() });
+                                            filter.Add(new string[2] { a_parentsettings[i][1], ((ComboBoxItem)((ComboBox)cmbParentN[0]).SelectedItem).Value.ToString() });
                                         }
                                     }
                                 }
@@ -188,21 +188,21 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                                 // Reads the copy back to get its name, createdon and parent
                                 // lookups, which are used for the display name.
-                                Entity ent00 = BRIDEVIKCommonTools.GetEntityById(service, entityname, entityid, columnset1.ToArray());
-                                if (ent00 != null)
+                                Entity newentity = BRIDEVIKCommonTools.GetEntityById(service, entityname, entityid, columnset1.ToArray());
+                                if (newentity != null)
                                 {
                                     // Assumes createdon is always returned. The cast throws if it
                                     // is absent, and that exception turns this file into a
                                     // failure.
-                                    DateTime dt = (DateTime)(ent00["createdon"]);
+                                    DateTime dt = (DateTime)(newentity["createdon"]);
                                     dt = dt.ToLocalTime();
                                     string dts = dt.ToString("G");
 
-                                    if (ent00.Contains(entity_primarynameattr) == true)
+                                    if (newentity.Contains(entity_primarynameattr) == true)
                                     {
-                                        if (ent00[entity_primarynameattr] != null)
+                                        if (newentity[entity_primarynameattr] != null)
                                         {
-                                            entityname2 = ent00[entity_primarynameattr].ToString().Trim();
+                                            entityname2 = newentity[entity_primarynameattr].ToString().Trim();
                                         }
                                     }
                                     // "()" is checked because a name built from empty parts can
@@ -226,11 +226,11 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         for (int i = 0; i < a_parentsettings.Count; i++)
                                         {
                                             string val = "";
-                                            if (ent00.Contains(a_parentsettings[i][1]) == true)
+                                            if (newentity.Contains(a_parentsettings[i][1]) == true)
                                             {
-                                                if (ent00[a_parentsettings[i][1]] != null)
+                                                if (newentity[a_parentsettings[i][1]] != null)
                                                 {
-                                                    val = ((EntityReference)(ent00[a_parentsettings[i][1]])).Id.ToString();
+                                                    val = ((EntityReference)(newentity[a_parentsettings[i][1]])).Id.ToString();
                                                 }
                                             }
                                             newentityfields.Add(val);
@@ -288,13 +288,13 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                 {
                                     for (int i=0;i<a_parentsettings.Count;i++)
                                     {
-                                        Control[] selparent1 = Controls.Find("cmbParent" + (i + 1).ToString(), true);
-                                        if (((ComboBox)selparent1[0]).SelectedIndex > 0)
+                                        Control[] cmbParentN = Controls.Find("cmbParent" + (i + 1).ToString(), true);
+                                        if (((ComboBox)cmbParentN[0]).SelectedIndex > 0)
                                         {
                                             // The parent id must parse as a Guid.
                                             // a_parentsettings[i][1] is the lookup attribute and
                                             // [i][2] is the target entity name.
-                                            e1[a_parentsettings[i][1]] = new EntityReference(a_parentsettings[i][2], new Guid(((ComboBoxItem)((ComboBox)selparent1[0]).SelectedItem).Value.ToString()));
+                                            e1[a_parentsettings[i][1]] = new EntityReference(a_parentsettings[i][2], new Guid(((ComboBoxItem)((ComboBox)cmbParentN[0]).SelectedItem).Value.ToString()));
                                         }
                                     }
                                 }
@@ -444,18 +444,18 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         }
                                     }
 
-                                    Entity ent00 = BRIDEVIKCommonTools.GetEntityById(service, entityname, entityid, columnset1.ToArray());
-                                    if (ent00 != null)
+                                    Entity newentity = BRIDEVIKCommonTools.GetEntityById(service, entityname, entityid, columnset1.ToArray());
+                                    if (newentity != null)
                                     {
-                                        dt = (DateTime)(ent00["createdon"]);
+                                        dt = (DateTime)(newentity["createdon"]);
                                         dt = dt.ToLocalTime();
                                         dts = dt.ToString("G");
 
-                                        if (ent00.Contains(entity_primarynameattr) == true)
+                                        if (newentity.Contains(entity_primarynameattr) == true)
                                         {
-                                            if (ent00[entity_primarynameattr] != null)
+                                            if (newentity[entity_primarynameattr] != null)
                                             {
-                                                entityname2 = ent00[entity_primarynameattr].ToString().Trim();
+                                                entityname2 = newentity[entity_primarynameattr].ToString().Trim();
                                             }
                                         }
                                         if (entityname2 == "" || entityname2 == "()")
@@ -472,11 +472,11 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                             for (int i = 0; i < a_parentsettings.Count; i++)
                                             {
                                                 string val = "";
-                                                if (ent00.Contains(a_parentsettings[i][1]) == true)
+                                                if (newentity.Contains(a_parentsettings[i][1]) == true)
                                                 {
-                                                    if (ent00[a_parentsettings[i][1]] != null)
+                                                    if (newentity[a_parentsettings[i][1]] != null)
                                                     {
-                                                        val = ((EntityReference)(ent00[a_parentsettings[i][1]])).Id.ToString();
+                                                        val = ((EntityReference)(newentity[a_parentsettings[i][1]])).Id.ToString();
                                                     }
                                                 }
                                                 newentityfields.Add(val);

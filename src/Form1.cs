@@ -448,7 +448,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
         #region Files processing
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnAdd_Click(object sender, EventArgs e)
         {
             if ((openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK))
             {
