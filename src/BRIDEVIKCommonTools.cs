@@ -181,9 +181,7 @@ public class BRIDEVIKCommonTools
     /// </summary>
     public static List<Entity> GetEntities(IOrganizationService service, string entityname, string[][] filter_data, string[] columns, string[][] order_data, int? statecode, bool distinct)
     {
-        List<Entity> entity_list = new List<Entity>();
-        entity_list = GetEntities(service, entityname, filter_data, columns, order_data, statecode, distinct, null).Entities.ToList();
-        return entity_list;
+        return GetEntities(service, entityname, filter_data, columns, order_data, statecode, distinct, null).Entities.ToList();
     }
 
     public static EntityCollection GetEntities(IOrganizationService service, string entityname, string[][] filter_data, string[] columns, string[][] order_data, int? statecode, bool distinct, PagingInfo pageinfo)
@@ -224,7 +222,7 @@ public class BRIDEVIKCommonTools
                 if ((string.Compare(entityname, "systemuser", true) == 0) || (string.Compare(entityname, "organization", true) == 0))
                 {
                     condition_statecode.AttributeName = "isdisabled";
-                    condition_statecode.Values.Add((statecode == 0) ? false : true);
+                    condition_statecode.Values.Add(statecode != 0);
                 }
                 else
                 {
@@ -701,7 +699,7 @@ DECLARE @uid uniqueidentifier;
 SET @uid = convert(uniqueidentifier, @userid);
 SET CONTEXT_INFO @uid;";
             comm.Parameters.AddWithValue("@userid", (object)userid ?? DBNull.Value);
-            int intRowAffected = comm.ExecuteNonQuery();
+            comm.ExecuteNonQuery();
             // Clears the parameters so that the caller can reuse comm with its own text and
             // parameters.
             comm.Parameters.Clear();
@@ -839,16 +837,12 @@ SET CONTEXT_INFO @uid;";
 
     public static string GetCrmLabel(Microsoft.Xrm.Sdk.Metadata.OptionMetadata option)
     {
-        string res = "";
-        res = GetCrmLabel(option.Label, "");
-        return res;
+        return GetCrmLabel(option.Label, "");
     }
 
     public static string GetCrmLabel(Microsoft.Xrm.Sdk.Metadata.AttributeMetadata attr_meta)
     {
-        string res = "";
-        res = GetCrmLabel(attr_meta.DisplayName, attr_meta.LogicalName);
-        return res;
+        return GetCrmLabel(attr_meta.DisplayName, attr_meta.LogicalName);
     }
 
     public static string GetCrmLabel(EntityMetadata entity_meta)
@@ -1011,7 +1005,7 @@ SET CONTEXT_INFO @uid;";
         ConditionExpression condition_isdefault = new ConditionExpression();
         condition_isdefault.AttributeName = "isdefault";
         condition_isdefault.Operator = ConditionOperator.Equal;
-        condition_isdefault.Values.Add((IsDefault == 1) ? true : false);
+        condition_isdefault.Values.Add(IsDefault == 1);
         filter_and.AddCondition(condition_isdefault);
 
         query.Criteria = filter_and;

@@ -402,19 +402,19 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
 					foreach (var row in a_entities)
 					{
-						bool checked_flag = entities_checked.IndexOf(row[1]) < 0 ? false : true;
+						bool checked_flag = entities_checked.IndexOf(row[1]) >= 0;
 
-						form2.clbEntities.Items.Add(new ComboBoxItem((string)row[0], row), checked_flag);
+						form2.clbEntities.Items.Add(new ComboBoxItem(row[0], row), checked_flag);
 
 						if (checked_flag)
 						{
-							if (lastEntity == (string)row[1])
+							if (lastEntity == row[1])
 							{
 								// The index is taken before Add, so it equals the position the
 								// matching item is about to occupy.
 								lastEntity_index = cmbEntity.Items.Count;
 							}
-							cmbEntity.Items.Add(new ComboBoxItem((string)row[0], row));
+							cmbEntity.Items.Add(new ComboBoxItem(row[0], row));
 						}
 					}
 					
@@ -424,11 +424,11 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
 						foreach (var row in a_entities)
 						{
-							if (lastEntity == (string)row[1])
+							if (lastEntity == row[1])
 							{
 								lastEntity_index = cmbEntity.Items.Count;
 							}
-							cmbEntity.Items.Add(new ComboBoxItem((string)row[0], row));
+							cmbEntity.Items.Add(new ComboBoxItem(row[0], row));
 						}
                     }
 
@@ -994,7 +994,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 							for (int i = 0; i < a_parentsettings.Count; i++)
 							{
 								Control[] cmbParentN = this.Controls.Find("cmbParent" + (i + 1).ToString(), true);
-								((ComboBox)cmbParentN[0]).Enabled = true;
+								cmbParentN[0].Enabled = true;
 							}
 						}
 					}

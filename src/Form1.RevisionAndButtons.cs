@@ -226,10 +226,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 if (e.Contains(finalizedattrname)) { e.Attributes.Remove(finalizedattrname); }
                 e[finalizedattrname] = false;
                 if (e.Contains("bridevik_dontallowtoreuploadfile")) { e.Attributes.Remove("bridevik_dontallowtoreuploadfile"); }
-                if (e.Contains(entity.ToString() + "_filename")) { e.Attributes.Remove(entity + "_filename"); }
-                if (e.Contains(entity.ToString() + "_filesize")) { e.Attributes.Remove(entity + "_filesize"); }
-                if (e.Contains(entity.ToString() + "_fileextension")) { e.Attributes.Remove(entity + "_fileextension"); }
-                if (e.Contains(entity.ToString() + "_documentid")) { e.Attributes.Remove(entity + "_documentid"); }
+                if (e.Contains(entity + "_filename")) { e.Attributes.Remove(entity + "_filename"); }
+                if (e.Contains(entity + "_filesize")) { e.Attributes.Remove(entity + "_filesize"); }
+                if (e.Contains(entity + "_fileextension")) { e.Attributes.Remove(entity + "_fileextension"); }
+                if (e.Contains(entity + "_documentid")) { e.Attributes.Remove(entity + "_documentid"); }
 
                 if (OCRUpload)
                 {
@@ -400,14 +400,14 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     DCHN["bridevik_contactid"] = new EntityReference("bridevik_contact", new Guid(CId));
                                     // SendStatus is always 0 here, so every notification is
                                     // created with bridevik_donotsend set to true.
-                                    DCHN["bridevik_donotsend"] = SendStatus == 1 ? false : true;
-                                    string notifyid = service.Create(DCHN).ToString();
+                                    DCHN["bridevik_donotsend"] = SendStatus != 1;
+                                    service.Create(DCHN);
                                 }
                             }
                         }
 
 
-                        string tid = service.Create(e).ToString();
+                        service.Create(e);
                     }
 
                 }
@@ -554,7 +554,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     e.Attributes.Remove(entityfieldname1);
                                     e[entityfieldname1] = new EntityReference("bridevik_submittalitem", new Guid(newsitemid));
 
-                                    string tid = service.Create(e).ToString();
+                                    service.Create(e);
                                 }
                             }
 
@@ -620,10 +620,9 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             logWrite(LogStr, false);
             try
             {
-                string p_url;
                 // bridevik_token is appended as is, so it must already begin with its own "&"
                 // separator; userId is wrapped in upper-case braces.
-                p_url = bridevik_url + "/ISV/TorlaRa/BRIDEVIK/Tools/Default.aspx?cmd=GetEntitiesList&orgname="+orgName+"&userid={" + userId.ToUpper() + "}&crmurl=" + System.Web.HttpUtility.UrlEncode(crmUrl) + bridevik_token;
+                string p_url = bridevik_url + "/ISV/TorlaRa/BRIDEVIK/Tools/Default.aspx?cmd=GetEntitiesList&orgname="+orgName+"&userid={" + userId.ToUpper() + "}&crmurl=" + System.Web.HttpUtility.UrlEncode(crmUrl) + bridevik_token;
                 System.Net.HttpWebRequest request_resources = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(p_url);
                 request_resources.Method = "GET";
                 // An old If-Modified-Since date makes any cached copy count as stale, so the list
@@ -713,10 +712,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 errStr = ex.Message;
             }
 
-            if (bRes)
-            {
-            }
-            else
+            if (!bRes)
             {
                 logWrite("Failed!");
                 if (errStr != "")
@@ -735,7 +731,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
         private void btnLog_Click(object sender, EventArgs e)
         {
             // Tag "1" means the log is hidden; the form grows to 600 pixels to show it and shrinks
-            // back to 407 to hide it.
+            // back to its minimum height to hide it.
             if ((string)btnLog.Tag == "1")
             {
                 this.Height = 600;
@@ -746,7 +742,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             else
             {
                 tbLog.Visible = false;
-                this.Height = 407;
+                this.Height = MinimumSize.Height;
                 btnLog.Tag = "1";
                 btnLog.Text = "Display Log";
             }
@@ -761,10 +757,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
         public void btnSettings_Click(object sender, EventArgs e)
         {
             // Settings are saved when the dialog closes with any result other than OK.
-            if (form2.ShowDialog(this) == DialogResult.OK)
-            {
-            }
-            else
+            if (form2.ShowDialog(this) != DialogResult.OK)
             {
                 form2.SaveSettings();
             }
@@ -818,8 +811,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
         /// </summary>
         public Guid CheckPOExists(string ThisPO, string ThisEntityName)
         {
-            Guid poid;
-            poid = new Guid();
+            Guid poid = Guid.Empty;
             QueryExpression qx = new QueryExpression
             {
                 NoLock = true,

@@ -335,11 +335,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         }
                                         if (ponum != "")
                                         {
-                                            Guid pocchkid = new Guid();
                                             // The PO number is looked up as a purchase order
                                             // first, and only if none is found as a subcontract.
                                             // At most one of the two lookups is set.
-                                            pocchkid = this.CheckPOExists(ponum, "bridevik_purchaseorder");
+                                            Guid pocchkid = this.CheckPOExists(ponum, "bridevik_purchaseorder");
                                             if (pocchkid != Guid.Empty)
                                             {
                                                 e1["bridevik_purchaseorderid"] = new EntityReference("bridevik_purchaseorder", pocchkid);
@@ -509,11 +508,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                     if (entityid != "")
                     {
-                        string postUrl = "";
                         // The record id and user id are sent in upper-case braces. Only crmUrl is
                         // URL-encoded. bridevik_token is appended as is, so it must already begin
                         // with "&" if it is meant to be a separate parameter.
-                        postUrl = bridevik_url + "/ISV/TorlaRa/BRIDEVIK/Tools/Default.aspx?cmd=UploadBRIDEVIKDoc&" + "entity=" + entityname + "&id={" + entityid.ToUpper() + "}&" + "orgname=" + orgName + "&userid={" + userId.ToUpper() + "}&crmurl=" + HttpUtility.UrlEncode(crmUrl) + bridevik_token;
+                        string postUrl = bridevik_url + "/ISV/TorlaRa/BRIDEVIK/Tools/Default.aspx?cmd=UploadBRIDEVIKDoc&" + "entity=" + entityname + "&id={" + entityid.ToUpper() + "}&" + "orgname=" + orgName + "&userid={" + userId.ToUpper() + "}&crmurl=" + HttpUtility.UrlEncode(crmUrl) + bridevik_token;
 
                         HttpWebRequest webrequest = (HttpWebRequest)HttpWebRequest.Create(postUrl);
 

@@ -459,7 +459,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
             if (_MainForm.DiscoveryServiceProxy != null)
             {
-                ((ServiceProxy<IDiscoveryService>)_MainForm.DiscoveryServiceProxy).Dispose();
+                _MainForm.DiscoveryServiceProxy.Dispose();
                 _MainForm.DiscoveryServiceProxy = null;
             }
 
@@ -1041,7 +1041,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         _MainForm.DiscoveryService = _MainForm.DiscoveryServiceProxy;
                         RetrieveOrganizationsRequest orgRequest = new RetrieveOrganizationsRequest();
                         RetrieveOrganizationsResponse orgResponse = (RetrieveOrganizationsResponse)_MainForm.DiscoveryService.Execute(orgRequest);
-                        _MainForm.OrganizationDetails = ((RetrieveOrganizationsResponse)_MainForm.DiscoveryService.Execute(orgRequest)).Details.ToArray();
+                        _MainForm.OrganizationDetails = orgResponse.Details.ToArray();
                     }
                     else
                     {
@@ -1073,7 +1073,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                     // The proxy is disposed whether the call succeeded or not.
                     if (_MainForm.DiscoveryServiceProxy != null)
                     {
-                        ((ServiceProxy<IDiscoveryService>)_MainForm.DiscoveryServiceProxy).Dispose();
+                        _MainForm.DiscoveryServiceProxy.Dispose();
                         _MainForm.DiscoveryServiceProxy = null;
                     }
                 }
