@@ -42,7 +42,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                             {
                                 bool selectoption = false;
                                 int matchcount = 0;
-                                int tryAUTOSELECTIDX = -1;
+                                int autoselectidx = -1;
 
                                 bool morerecords = false;
                                 // The flag is set before the call; an exception later clears it in
@@ -159,14 +159,14 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         a.Add(id);
                                         a.Add(name);
                                         // Entries follow server order, which is the order used for
-                                        // the combo items and for tryAUTOSELECTIDX.
+                                        // the combo items and for autoselectidx.
                                         a_existingrecords.Add(a.ToArray());// [0] = Entity name; [1] = Id; [2] = Name;
                                         if (!morerecords)
                                         {
                                             if (String.Compare(name, filter, true) == 0)
                                             {
                                                 matchcount++;
-                                                tryAUTOSELECTIDX = sidx;
+                                                autoselectidx = sidx;
 
                                                 // 36 is the length of a GUID in its default
                                                 // hyphenated form, so a non-empty id from a previous
@@ -235,7 +235,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                                 if (selectoption)
                                 {
-                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX + 1;
+                                    ((ComboBox)sender).SelectedIndex = autoselectidx + 1;
                                 }
                                 else
                                 {
@@ -288,7 +288,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                             {
                                 bool selectoption = false;
                                 int matchcount = 0;
-                                int tryAUTOSELECTIDX = -1;
+                                int autoselectidx = -1;
 
                                 bool morerecords = false;
                                 dlParents[tag - 1] = true;
@@ -417,7 +417,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                             if (String.Compare(name, filter, true) == 0)
                                             {
                                                 matchcount++;
-                                                tryAUTOSELECTIDX = sidx;
+                                                autoselectidx = sidx;
 
                                                 if (selectedGUID.Length == 36)
                                                 {
@@ -475,7 +475,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                                 if (selectoption)
                                 {
-                                    ((ComboBox)sender).SelectedIndex = tryAUTOSELECTIDX + 1;
+                                    ((ComboBox)sender).SelectedIndex = autoselectidx + 1;
                                 }
                                 else
                                 {
