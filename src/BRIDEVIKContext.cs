@@ -107,7 +107,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
             if (_sqlConnection != null)
             {
-                if ((_isOffline ? false : impersonate) != _impersonated)
+                if ((!_isOffline && impersonate) != _impersonated)
                 {
                     DisconnectFromSQL();
                 }
@@ -127,7 +127,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 {
                     // Offline connections never impersonate, whatever the caller asks for, so
                     // _impersonated reports the mode actually in use.
-                    _impersonated = _isOffline ? false :impersonate ;
+                    _impersonated = !_isOffline && impersonate;
                     BRIDEVIKCommonTools.OpenSQLConnection(ref _sqlConnection, ref _sqlCommand, _crmSQLConnectionString, _userId, _impersonated);
                 }
             }
