@@ -132,10 +132,10 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 					throw new Exception(serviceClient.LastCrmError, serviceClient.LastCrmException);
 				}
 
-				RetrieveVersionRequest RetrieveVersionRequest = new RetrieveVersionRequest();
-				RetrieveVersionResponse Response = (RetrieveVersionResponse)service.Execute(RetrieveVersionRequest);
+				RetrieveVersionRequest versionRequest = new RetrieveVersionRequest();
+				RetrieveVersionResponse versionResponse = (RetrieveVersionResponse)service.Execute(versionRequest);
 
-				crmVersionFull = Response.Version;
+				crmVersionFull = versionResponse.Version;
 
 				// Only the major part is kept. For example, "9.1.0.1234" gives crmVersion "9". A
 				// version with no dot leaves crmVersion unchanged.

@@ -623,42 +623,42 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 // bridevik_token is appended as is, so it must already begin with its own "&"
                 // separator; userId is wrapped in upper-case braces.
                 string p_url = bridevik_url + "/ISV/TorlaRa/BRIDEVIK/Tools/Default.aspx?cmd=GetEntitiesList&orgname="+orgName+"&userid={" + userId.ToUpper() + "}&crmurl=" + System.Web.HttpUtility.UrlEncode(crmUrl) + bridevik_token;
-                System.Net.HttpWebRequest request_resources = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(p_url);
-                request_resources.Method = "GET";
+                System.Net.HttpWebRequest request_entities = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(p_url);
+                request_entities.Method = "GET";
                 // An old If-Modified-Since date makes any cached copy count as stale, so the list
                 // is fetched fresh.
-                request_resources.IfModifiedSince = new DateTime(2000, 1, 1);
+                request_entities.IfModifiedSince = new DateTime(2000, 1, 1);
 
                 // Explicit credentials are used only when user, password and domain are all filled
                 // in; otherwise the logged-on Windows user authenticates.
                 if ((UserName != "") && (Password != "") && (Domain != ""))
                 {
-                    request_resources.Credentials = new System.Net.NetworkCredential(UserName, Password, Domain);
+                    request_entities.Credentials = new System.Net.NetworkCredential(UserName, Password, Domain);
                 }
                 else
                 {
-                    request_resources.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
+                    request_entities.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
                 }
 
-                System.Net.HttpWebResponse response_resources = (System.Net.HttpWebResponse)request_resources.GetResponse();
-                Stream dataStream_resources = response_resources.GetResponseStream();
+                System.Net.HttpWebResponse response_entities = (System.Net.HttpWebResponse)request_entities.GetResponse();
+                Stream dataStream_entities = response_entities.GetResponseStream();
 
-                StreamReader reader_resources = new StreamReader(dataStream_resources);
-                string s_resources = reader_resources.ReadToEnd().Trim();
+                StreamReader reader_entities = new StreamReader(dataStream_entities);
+                string s_entities = reader_entities.ReadToEnd().Trim();
                 // Closing the reader releases the connection before the reply is parsed.
-                reader_resources.Close();
+                reader_entities.Close();
 
-                if (s_resources != "")
+                if (s_entities != "")
                 {
-                    XmlDocument xmlDoc_resources = new XmlDocument();
+                    XmlDocument xmlDoc_entities = new XmlDocument();
                     // The response body is HTML-encoded XML and must be decoded before parsing.
-                    xmlDoc_resources.LoadXml(System.Web.HttpUtility.HtmlDecode(s_resources));
+                    xmlDoc_entities.LoadXml(System.Web.HttpUtility.HtmlDecode(s_entities));
 
-                    if (xmlDoc_resources.SelectSingleNode("/result/@success") != null)
+                    if (xmlDoc_entities.SelectSingleNode("/result/@success") != null)
                     {
-                        if (xmlDoc_resources.SelectSingleNode("/result/@success").InnerText == "1")
+                        if (xmlDoc_entities.SelectSingleNode("/result/@success").InnerText == "1")
                         {
-                            XmlNodeList entityList = xmlDoc_resources.SelectNodes("/result/Entity");
+                            XmlNodeList entityList = xmlDoc_entities.SelectNodes("/result/Entity");
                             if (entityList.Count > 0)
                             {
                                 bRes = true;
@@ -695,7 +695,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         }
                         else
                         {
-                            XmlNode exception = xmlDoc_resources.SelectSingleNode("/result/exception");
+                            XmlNode exception = xmlDoc_entities.SelectSingleNode("/result/exception");
                             if (exception != null)
                             {
                                 errStr = exception.InnerText;
@@ -705,7 +705,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                 }
 
-                response_resources.Close();
+                response_entities.Close();
             }
             catch (Exception ex)
             {

@@ -59,7 +59,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                 if (skipfilecreation == false)
                 {
                     // Action 3 links the file to the record picked in cmbExistingRecord.
-                    // entityname2 keeps its previous value when no row of a_existingrecords has
+                    // recordname keeps its previous value when no row of a_existingrecords has
                     // that id at index 1.
                     if (selectedAction == 3)
                     {
@@ -68,11 +68,11 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                         {
                             if (ss[1] == entityid)
                             {
-                                entityname2 = ss[2];
+                                recordname = ss[2];
                                 break;
                             }
                         }
-                        logWrite(" to existing " + entityname + " " + entityname2 + " ... ", false);
+                        logWrite(" to existing " + entityname + " " + recordname + " ... ", false);
                     }
                     else
                     {
@@ -172,7 +172,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
                             // Cleared so that a failed copy doesn't log the previous record's
                             // name.
-                            entityname2 = "";
+                            recordname = "";
                             if (entityid != "")
                             {
                                 List<string> columnset1 = new List<string>();
@@ -202,16 +202,16 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     {
                                         if (newentity[entity_primarynameattr] != null)
                                         {
-                                            entityname2 = newentity[entity_primarynameattr].ToString().Trim();
+                                            recordname = newentity[entity_primarynameattr].ToString().Trim();
                                         }
                                     }
                                     // "()" is checked because a name built from empty parts can
                                     // come back as just the parentheses. Either case falls back to
                                     // the id and local creation time, e.g. "Id={1A2B...} created
                                     // on 05/03/2021 14:07:00".
-                                    if (entityname2 == "" || entityname2 == "()")
+                                    if (recordname == "" || recordname == "()")
                                     {
-                                        entityname2 = "Id={" + entityid.ToUpper() + "} created on " + dts;
+                                        recordname = "Id={" + entityid.ToUpper() + "} created on " + dts;
                                     }
 
                                     // The array layout [entity, id, name, parent ids...] matches
@@ -220,7 +220,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     List<string> newentityfields = new List<string>();
                                     newentityfields.Add(entityname);
                                     newentityfields.Add(entityid);
-                                    newentityfields.Add(entityname2);
+                                    newentityfields.Add(recordname);
                                     if (a_parentsettings.Count > 0)
                                     {
                                         for (int i = 0; i < a_parentsettings.Count; i++)
@@ -249,7 +249,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         // The copy is added to the combo box and selected, as
                                         // action 2 does with its new record.
                                         this.a_existingrecords.Add(newentityfields.ToArray());
-                                        this.cmbExistingRecord.Items.Add(new ComboBoxItem(entityname2, entityid));
+                                        this.cmbExistingRecord.Items.Add(new ComboBoxItem(recordname, entityid));
                                         this.cmbExistingRecord.SelectedIndex = this.cmbExistingRecord.Items.Count - 1;
                                         this.rbLinkAllToExisting.Checked = true;
                                     }
@@ -259,7 +259,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                 }
                             }
 
-                            logWrite(" " + entityname2 + " ... ", false);
+                            logWrite(" " + recordname + " ... ", false);
                         }
                         else
                         {
@@ -269,7 +269,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                             if (selectedAction == 1)
                             {
                                 entityid = "";
-                                entityname2 = "";
+                                recordname = "";
                             }
 
                             if (entityid == "")
@@ -454,18 +454,18 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         {
                                             if (newentity[entity_primarynameattr] != null)
                                             {
-                                                entityname2 = newentity[entity_primarynameattr].ToString().Trim();
+                                                recordname = newentity[entity_primarynameattr].ToString().Trim();
                                             }
                                         }
-                                        if (entityname2 == "" || entityname2 == "()")
+                                        if (recordname == "" || recordname == "()")
                                         {
-                                            entityname2 = "Id={" + entityid.ToUpper() + "} created on " + dts;
+                                            recordname = "Id={" + entityid.ToUpper() + "} created on " + dts;
                                         }
 
                                         List<string> newentityfields = new List<string>();
                                         newentityfields.Add(entityname);
                                         newentityfields.Add(entityid);
-                                        newentityfields.Add(entityname2);
+                                        newentityfields.Add(recordname);
                                         if (a_parentsettings.Count > 0)
                                         {
                                             for (int i = 0; i < a_parentsettings.Count; i++)
@@ -486,7 +486,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                         // The new record is added to the combo box and selected,
                                         // so action 2 attaches every later file to it.
                                         this.a_existingrecords.Add(newentityfields.ToArray());
-                                        this.cmbExistingRecord.Items.Add(new ComboBoxItem(entityname2, entityid));
+                                        this.cmbExistingRecord.Items.Add(new ComboBoxItem(recordname, entityid));
                                         this.cmbExistingRecord.SelectedIndex = this.cmbExistingRecord.Items.Count - 1;
 
                                         // Action 2 switches to "link all to existing" after its
@@ -502,7 +502,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                                     }
                             }
 
-                            logWrite(" " + entityname2 + " ... ", false);
+                            logWrite(" " + recordname + " ... ", false);
                         }
                     }
 

@@ -148,7 +148,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
 
         public string entityname = "";
         public string entityid = "";
-        public string entityname2 = "";
+        public string recordname = "";
 
         /// <summary>
         /// -1 means no previous selection.
@@ -507,7 +507,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             // These are cleared at the start of every run so values from the previous run are not
             // carried into this one.
             entityid = "";
-            entityname2 = "";
+            recordname = "";
 
             // Files are consumed from the front of the parallel lists. On success the entry is
             // removed, so the index stays put and the next file slides into it. On failure the
