@@ -317,12 +317,12 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
             {
                 if (entity!= "bridevik_managed_document")
                 {
-                    string entityname = entity + "sendcontact";
+                    string sendcontactentity = entity + "sendcontact";
                     string entityfieldname = entity + "id";
                     QueryExpression qx2 = new QueryExpression
                     {
                         NoLock = true,
-                        EntityName = entityname,
+                        EntityName = sendcontactentity,
                         ColumnSet = new ColumnSet(true),
                         Criteria = new FilterExpression
                         {
@@ -353,7 +353,7 @@ namespace TorlaRa.CRM.BRIDEVIK.DocumentUploader
                     foreach (var e in response2.EntityCollection.Entities)
                     {
                         e.Id = Guid.Empty;
-                        if (e.Contains(entityname + "id")) { e.Attributes.Remove(entity + "sendcontactid"); }
+                        if (e.Contains(sendcontactentity + "id")) { e.Attributes.Remove(entity + "sendcontactid"); }
                         if (e.Contains(entityfieldname)) { e.Attributes.Remove(entityfieldname); }
                         if (entity == "bridevik_submittalitem")
                         {
