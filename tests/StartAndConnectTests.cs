@@ -67,7 +67,7 @@ namespace DocumentUploader.Tests
                     // The profile made in Settings is picked once in the main window; the
                     // organization and entity come back, and from then on the profile too.
                     Form1 next = session.Start();
-                    Assert.Equal(0, next.cmbOrg.Items.Count);
+                    Assert.Empty(next.cmbOrg.Items);
                     next.cmbProfile.SelectedIndex = 0;
                     UI.Idle(next);
                     Assert.Equal("BRIDEVIK Sample", next.cmbOrg.Text);
@@ -108,7 +108,7 @@ namespace DocumentUploader.Tests
                     Session.FillSettings(settings, "wrong-secret");
                     Assert.Contains("ERROR: Unable to login to Dynamics CRM: Authentication failed", form.tbLog.Text);
                     Assert.Equal("No connection could be made.  Please check the username and password before trying again.", messages.Last());
-                    Assert.Equal(0, form.cmbOrg.Items.Count);
+                    Assert.Empty(form.cmbOrg.Items);
 
                     // A user name that holds its domain is not given the Domain field again.
                     settings.cmbProtocol.SelectedIndex = 0;

@@ -157,8 +157,8 @@ namespace DocumentUploader.Tests
                     Assert.False(d100[1].Contains("bridevik_drawing_filename"));
                     Assert.Equal("content of a.txt", Stored(session, "bridevik_drawing", d100[1].Id, "a.txt"));
                     Assert.Equal("content of b.txt", Stored(session, "bridevik_drawing", d100[1].Id, "b.txt"));
-                    Assert.Single(session.Records("bridevik_drawingsendcontact").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id));
-                    Assert.Single(session.Records("bridevik_drawingchangenotification").Where(e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id && (bool)e["bridevik_donotsend"]));
+                    Assert.Single(session.Records("bridevik_drawingsendcontact"), e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id);
+                    Assert.Single(session.Records("bridevik_drawingchangenotification"), e => ((EntityReference)e["bridevik_drawingid"]).Id == d100[1].Id && (bool)e["bridevik_donotsend"]);
                     form.Dispose();
                 });
             }
